@@ -59,6 +59,7 @@ namespace ChessLens {
    MemoryTests.Run(new Action<bool,string>(Check));
    GameDetectionTests.Run(new Action<bool,string>(Check));
    SearchModeTests.Run(new Action<bool,string>(Check));
+   MoveGeneratorTests.Run(new Action<bool,string>(Check));
    Console.WriteLine("All core tests passed.");
   }
   static Bitmap Render(Position p){
