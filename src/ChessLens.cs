@@ -60,6 +60,7 @@ namespace ChessLens {
    GameDetectionTests.Run(new Action<bool,string>(Check));
    SearchModeTests.Run(new Action<bool,string>(Check));
    MoveGeneratorTests.Run(new Action<bool,string>(Check));
+   EngineTests.Run(new Action<bool,string>(Check));
    Console.WriteLine("All core tests passed.");
   }
   static Bitmap Render(Position p){

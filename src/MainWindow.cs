@@ -3,6 +3,8 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.Drawing;
 using System.IO;
+using System.Threading;
+using System.Threading.Tasks;
 using System.Windows.Forms;
 
 namespace ChessLens
@@ -22,11 +24,15 @@ namespace ChessLens
         readonly CheckBox premoves=new CheckBox{Text="Premove mode: check every reply on the opponent's turn",AutoSize=true};
         readonly TextBox enginePath=new TextBox{Text="stockfish",Width=390};
         readonly NumericUpDown depth=new NumericUpDown{Minimum=AnalysisResult.MinimumDepth,Maximum=40,Value=14};
-        readonly Timer timer=new Timer{Interval=250};
+        readonly System.Windows.Forms.Timer timer=new System.Windows.Forms.Timer{Interval=250};
+        readonly ArrowWindow arrow=new ArrowWindow();
         readonly Stopwatch clock=Stopwatch.StartNew();
         // The file that VisionProfiles.Save writes and Load reads at start-up.
         readonly string profile=Path.Combine(Diagnostics.Folder,"calibration.bin");
         Rectangle board;
+        UciEngine engine;
+        // Cancelled, with the searches it was handed to, when the tracked game changes.
+        CancellationTokenSource work=new CancellationTokenSource();
 
         public MainWindow()
         {
@@ -50,6 +56,9 @@ namespace ChessLens
             setup.Controls.Add(depth);
             setup.Controls.Add(premoves);
             timer.Tick+=(s,e)=>Guard(Tick);
+            depth.ValueChanged+=(s,e)=>Guard(Restart);
+            premoves.CheckedChanged+=(s,e)=>Guard(Restart);
+            FormClosed+=(s,e)=>{work.Cancel();if(engine!=null)engine.Dispose();};
             try
             {
                 tracker.Vision=VisionProfiles.Load(profile);
@@ -118,7 +127,11 @@ namespace ChessLens
         {
             if(board.IsEmpty)throw new Exception("Connect a board in Board first.");
             var frame=new Bitmap(board.Width,board.Height);
-            using(Graphics g=Graphics.FromImage(frame))g.CopyFromScreen(board.Location,Point.Empty,board.Size);
+            // The arrow is hidden while the screen is copied, so it never enters a frame.
+            bool shown=arrow.Visible;
+            if(shown){arrow.Hide();Settle(60);}
+            try{using(Graphics g=Graphics.FromImage(frame))g.CopyFromScreen(board.Location,Point.Empty,board.Size);}
+            finally{if(shown){arrow.Show();Settle(30);}}
             return frame;
         }
 
@@ -127,7 +140,7 @@ namespace ChessLens
         /// </summary>
         static void Settle(int ms)
         {
-            Application.DoEvents();System.Threading.Thread.Sleep(ms);Application.DoEvents();
+            Application.DoEvents();Thread.Sleep(ms);Application.DoEvents();
         }
 
         void Calibrate()
@@ -186,6 +199,80 @@ namespace ChessLens
             captures.Text=tracker.Ledger.Summary();
             status.Text="Following game "+tracker.GameSerial+" as "+(tracker.PlayerWhite?"White":"Black")+": "+
                 (tracker.Position.White?"White":"Black")+" to move"+(tracker.LastMove==null?".":", last move "+tracker.LastMove+".");
+            Restart();
+        }
+
+        /// <summary>
+        /// Cancels the searches for the position before and starts the analysis on the player's turn,
+        /// or the premove check on the opponent's.
+        /// </summary>
+        void Restart()
+        {
+            work.Cancel();work=new CancellationTokenSource();
+            arrow.Hide();analysis.Text="";premove.Text="";
+            Position position=tracker.Position;
+            if(position==null)return;
+            bool white=tracker.PlayerWhite,yourTurn=Tracking.YourTurn(position,white);
+            int depth=(int)this.depth.Value,serial=tracker.GameSerial;
+            CancellationToken token=work.Token;
+            if(!yourTurn&&!premoves.Checked)return;
+            if(engine==null||engine.Path!=enginePath.Text)
+            {
+                // An engine that fails to start leaves none held, so the next change tries again.
+                if(engine!=null)engine.Dispose();
+                engine=null;engine=new UciEngine(enginePath.Text);
+            }
+            UciEngine uci=engine;
+            Func<Position,AnalysisResult> search=p=>AnalysisResult.Parse(p,white,uci.Search(p,depth,token),p.LegalMoves(),uci.Name);
+            if(yourTurn)
+            {
+                analysis.Text="Analysing at depth "+depth+"...";
+                Background(()=>search(position),ShowAnalysis);
+            }
+            else
+            {
+                premove.Text="Checking every reply at depth "+depth+"...";
+                Background(()=>
+                {
+                    PremoveResult result=PremoveChecker.Check(position,white,depth,p=>p.LegalMoves(),search,token);
+                    result.GameSerial=serial;
+                    return result;
+                },ShowPremove);
+            }
+        }
+
+        /// <summary>
+        /// Runs a job off the window's thread and shows its answer, or its failure, on that thread.
+        /// A cancelled job shows nothing.
+        /// </summary>
+        void Background<T>(Func<T> job,Action<T> show)
+        {
+            Task.Run(()=>
+            {
+                try{T value=job();BeginInvoke((Action)(()=>Guard(()=>show(value))));}
+                catch(OperationCanceledException){}
+                catch(Exception ex){BeginInvoke((Action)(()=>Fail(ex)));}
+            });
+        }
+
+        void ShowAnalysis(AnalysisResult result)
+        {
+            Position now=tracker.Position;
+            bool current=result.Matches(now,tracker.PlayerWhite);
+            bool shown=result.Allowed&&current&&tracker.Costs!=null&&Tracking.Fits(now,tracker.Costs);
+            Diagnostics.Record(result,shown,now.Fen());
+            if(!current)return;
+            if(!shown){analysis.Text="Withheld: the engine's answer ("+result.Move+", depth "+result.Depth+") is not verified for the board shown.";return;}
+            analysis.Text="Best move "+result.Move+"  "+Tracking.Evaluation(result.Score,result.PlayerWhite,now.White,result.Mate)+
+                "  depth "+result.Depth+"  "+result.EngineName;
+            arrow.Place(board,result.Move,tracker.Flipped);
+        }
+
+        void ShowPremove(PremoveResult result)
+        {
+            if(!result.Matches(tracker.Position,tracker.PlayerWhite,(int)depth.Value,tracker.GameSerial))return;
+            premove.Text=result.Text;
+            if(result.Allowed)arrow.Place(board,result.Move,tracker.Flipped);
         }
     }
 
