@@ -136,7 +136,8 @@ namespace ChessLens
         }
 
         /// <summary>
-        /// Lets the windows under one that was just hidden repaint before the screen is copied.
+        /// Lets the screen catch up with a window just hidden or shown: what lay under it repaints, or
+        /// it paints itself.
         /// </summary>
         static void Settle(int ms)
         {

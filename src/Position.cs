@@ -131,7 +131,7 @@ public sealed class Position {
     /// <summary>
     /// Whether a piece of the given side attacks the square.
     /// </summary>
-    public bool Attacked(int s,bool byWhite){
+    bool Attacked(int s,bool byWhite){
         int f=s%8,r=s/8;
         Func<int,int,char,bool> at=(tf,tr,kind)=>Inside(tf,tr)&&Squares[tr*8+tf]==(byWhite?char.ToUpper(kind):kind);
         // A White pawn attacks from the row below the square, a Black one from the row above.
