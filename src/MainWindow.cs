@@ -16,7 +16,6 @@ namespace ChessLens
     /// </summary>
     public sealed class MainWindow : Form
     {
-        const string StartFen="rnbqkbnr/pppppppp/8/8/8/8/PPPPPPPP/RNBQKBNR w KQkq - 0 1";
         readonly Tracker tracker=new Tracker();
         readonly BoardPreview preview=new BoardPreview{Size=new Size(400,400)};
         readonly Label status=Line(),analysis=Line(),premove=Line(),captures=Line();
@@ -148,7 +147,7 @@ namespace ChessLens
         {
             using(Bitmap frame=CopyBoard())
             {
-                var start=Position.Parse(StartFen);var vision=new Vision();
+                var start=Position.Parse(Tracker.StartFen);var vision=new Vision();
                 vision.Calibrate(frame,start,flipped.Checked,false);
                 // A refused calibration is not held: the one held before stays.
                 VisionProfiles.Save(vision,profile);

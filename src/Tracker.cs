@@ -7,7 +7,7 @@ namespace ChessLens {
 /// one or two moves on, and a changed board is committed only once it is confirmed.
 /// </summary>
 public sealed class Tracker {
-    const string Labels=".PNBRQKpnbrqk",StartFen="rnbqkbnr/pppppppp/8/8/8/8/PPPPPPPP/RNBQKBNR w KQkq - 0 1";
+    public const string StartFen="rnbqkbnr/pppppppp/8/8/8/8/PPPPPPPP/RNBQKBNR w KQkq - 0 1";
     public Vision Vision;
     public bool Flipped;
     public bool PlayerWhite=>!Flipped;
@@ -36,7 +36,7 @@ public sealed class Tracker {
     double[,] Table(Bitmap frame,bool flipped,float[][] features){
         var costs=Vision.Costs(frame,flipped);
         for(int s=0;s<64;s++){
-            for(int c=0;c<Labels.Length;c++)costs[s,c]=System.Math.Min(costs[s,c],Memory.Match(Labels[c],features[s]));
+            for(int c=0;c<Vision.Labels.Length;c++)costs[s,c]=System.Math.Min(costs[s,c],Memory.Match(Vision.Labels[c],features[s]));
             Memory.Apply(s,features[s],costs);
         }
         return costs;

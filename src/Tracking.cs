@@ -14,7 +14,6 @@ public sealed class Candidate {
 }
 
 public static class Tracking {
-    const string Labels=".PNBRQKpnbrqk";
     public static bool YourTurn(Position position,bool playerWhite)=>position.White==playerWhite;
 
     /// <summary>
@@ -33,9 +32,9 @@ public static class Tracking {
     /// </summary>
     public static bool Fits(Position position,double[,] costs){
         for(int s=0;s<64;s++){
-            int type=Labels.IndexOf(position.Squares[s]);
+            int type=Vision.Labels.IndexOf(position.Squares[s]);
             if(costs[s,type]>.04)return false;
-            for(int c=0;c<Labels.Length;c++)if(c!=type&&costs[s,c]-costs[s,type]<.0008)return false;
+            for(int c=0;c<Vision.Labels.Length;c++)if(c!=type&&costs[s,c]-costs[s,type]<.0008)return false;
         }
         return true;
     }
