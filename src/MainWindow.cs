@@ -127,10 +127,10 @@ namespace ChessLens
             if(board.IsEmpty)throw new Exception("Connect a board in Board first.");
             var frame=new Bitmap(board.Width,board.Height);
             // The arrow is hidden while the screen is copied, so it never enters a frame.
-            bool shown=arrow.Visible;
-            if(shown){arrow.Hide();Settle(60);}
+            bool shown=arrow.Placed;
+            if(shown){arrow.Reveal(false);Settle(60);}
             try{using(Graphics g=Graphics.FromImage(frame))g.CopyFromScreen(board.Location,Point.Empty,board.Size);}
-            finally{if(shown){arrow.Show();Settle(30);}}
+            finally{if(shown){arrow.Reveal(true);Settle(30);}}
             return frame;
         }
 
@@ -209,7 +209,7 @@ namespace ChessLens
         void Restart()
         {
             work.Cancel();work=new CancellationTokenSource();
-            arrow.Hide();analysis.Text="";premove.Text="";
+            arrow.Clear();analysis.Text="";premove.Text="";
             Position position=tracker.Position;
             if(position==null)return;
             bool white=tracker.PlayerWhite,yourTurn=Tracking.YourTurn(position,white);
