@@ -326,11 +326,14 @@ namespace ChessLens
         }
 
         /// <summary>
-        /// The imported position is validated with Build again before any control is changed.
+        /// The imported position is validated with Build again, and its counters against the boxes'
+        /// limits, before any control is changed.
         /// </summary>
         void Import(Position p)
         {
             p=CurrentBoard.Build(p.Squares,p.White,p.Castle,p.EP,p.Half,p.Full);
+            if(p.Half>half.Maximum||p.Full>full.Maximum)
+                throw new Exception("The halfmove clock and the move number cannot exceed "+full.Maximum+".");
             editor.Pieces=(char[])p.Squares.Clone();editor.Invalidate();UpdateMaterial();
             turn.SelectedIndex=p.White?0:1;
             for(int i=0;i<4;i++)rights[i].Checked=p.Castle.Contains("KQkq"[i]);
