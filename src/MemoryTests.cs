@@ -5,7 +5,7 @@ static class MemoryTests {
     public static void Run(Action<bool,string>check){
         var start=Position.Parse("rnbqkbnr/pppppppp/8/8/8/8/PPPPPPPP/RNBQKBNR w KQkq - 0 1");
         using(var board=RegressionTests.Render(start,false,false)){
-            var features=Enumerable.Range(0,64).Select(s=>Vision.Feature(board,s,false)).ToArray();
+            var features=Vision.Features(board,false);
             var memory=new BoardMemory();
             bool refused=false;
             try{memory.Confirm(start,new float[64][]);}catch(ArgumentException){refused=true;}

@@ -20,12 +20,10 @@ public sealed class Tracker {
     readonly MoveConfirmation confirmation=new MoveConfirmation();
     Bitmap previous;
 
-    static float[][] Features(Bitmap frame,bool flipped)=>Enumerable.Range(0,64).Select(s=>Vision.Feature(frame,s,flipped)).ToArray();
-
     public void Start(Position position,Bitmap frame,bool flipped){
         GameSerial++;Flipped=flipped;Position=position;LastMove=null;
         Ledger=new CaptureLedger();confirmation.Reset();
-        Memory.Confirm(position,Features(frame,flipped));
+        Memory.Confirm(position,Vision.Features(frame,flipped));
         Diagnostics.TrackingEvent("Game "+GameSerial+" started, "+(flipped?"Black":"White")+" at the bottom: "+position.Fen());
     }
 
@@ -33,8 +31,8 @@ public sealed class Tracker {
     /// Vision's costs, each lowered to the memory's match where that is lower, then the memory's
     /// anchors applied.
     /// </summary>
-    double[,] Table(Bitmap frame,bool flipped,float[][] features){
-        var costs=Vision.Costs(frame,flipped);
+    double[,] Table(float[][] features){
+        var costs=Vision.Costs(features);
         for(int s=0;s<64;s++){
             for(int c=0;c<Vision.Labels.Length;c++)costs[s,c]=System.Math.Min(costs[s,c],Memory.Match(Vision.Labels[c],features[s]));
             Memory.Apply(s,features[s],costs);
@@ -48,8 +46,8 @@ public sealed class Tracker {
     public bool Observe(Bitmap frame,bool mouseHeld,long ms){
         bool still=previous!=null&&CurrentBoard.SnapshotMatches(previous,frame,Flipped);
         previous?.Dispose();previous=(Bitmap)frame.Clone();
-        var features=Features(frame,Flipped);
-        Costs=Table(frame,Flipped,features);
+        var features=Vision.Features(frame,Flipped);
+        Costs=Table(features);
         if(Position!=null){
             var candidates=new List<Candidate>{new Candidate(Position,"")};
             foreach(var first in Tracking.Expand(Position,Position.LegalMoves())){
@@ -70,7 +68,7 @@ public sealed class Tracker {
         // starts a new game once confirmed.
         var start=Position.Parse(StartFen);
         foreach(bool flipped in new[]{Flipped,!Flipped}){
-            var costs=flipped==Flipped?Costs:Table(frame,flipped,Features(frame,flipped));
+            var costs=flipped==Flipped?Costs:Table(Vision.Features(frame,flipped));
             if(!Tracking.Fits(start,costs))continue;
             if(!confirmation.Observe(start.Fen(),still,mouseHeld,ms))return false;
             Start(start,frame,flipped);Costs=costs;
