@@ -12,7 +12,7 @@ static class EngineTests {
                 "the engine finds a mate in one through UCI");
             // Without the stop that cancelling sends, a search this deep would not end.
             using(var cancel=new CancellationTokenSource(300)){
-                var lines=engine.Search(Position.Parse("rnbqkbnr/pppppppp/8/8/8/8/PPPPPPPP/RNBQKBNR w KQkq - 0 1"),99,cancel.Token);
+                var lines=engine.Search(Position.Parse(Tracker.StartFen),99,cancel.Token);
                 check(lines.Last().StartsWith("bestmove "),"a cancelled search stops and returns its bestmove");
             }
         }

@@ -2,7 +2,7 @@ using System;
 namespace ChessLens {
 static class GameDetectionTests {
     public static void Run(Action<bool,string>check){
-        var start=Position.Parse("rnbqkbnr/pppppppp/8/8/8/8/PPPPPPPP/RNBQKBNR w KQkq - 0 1");
+        var start=Position.Parse(Tracker.StartFen);
         var tracker=new Tracker{Vision=new Vision()};
         using(var board=RegressionTests.Render(start,false,false)){
             tracker.Vision.Calibrate(board,start,false,false);

@@ -12,7 +12,7 @@ static class MoveGeneratorTests {
             "4k3/8/8/8/8/8/8/4K3 w qK - 0 1","4k3/8/8/8/8/8/8/4K3 w - e4 0 1","4k3/8/8/8/8/8/8/4K3 w - - -1 1","4k3/8/8/8/8/8/8/4KK2 w - - 0 1"})
             try{Position.Parse(fen);}catch(Exception){refused++;}
         check(refused==7,"malformed FEN fields are refused");
-        check(Count(Position.Parse("rnbqkbnr/pppppppp/8/8/8/8/PPPPPPPP/RNBQKBNR w KQkq - 0 1"),3)==8902,"move counts from the starting position");
+        check(Count(Position.Parse(Tracker.StartFen),3)==8902,"move counts from the starting position");
         // Castling both ways, promotions and pins, then en passant that would expose the king.
         check(Count(Position.Parse("r3k2r/p1ppqpb1/bn2pnp1/3PN3/1p2P3/2N2Q1p/PPPBBPPP/R3K2R w KQkq - 0 1"),2)==2039,"move counts with castling, pins and promotions");
         check(Count(Position.Parse("8/2p5/3p4/KP5r/1R3p1k/8/4P1P1/8 w - - 0 1"),3)==2812,"move counts with en passant and pinned pawns");
