@@ -4,7 +4,7 @@ using System.IO;
 
 namespace ChessLens {
  static class Tests {
-  const string Start="rnbqkbnr/pppppppp/8/8/8/8/PPPPPPPP/RNBQKBNR w KQkq - 0 1";
+  const string Start=Tracker.StartFen;
   /// <summary>
   /// Throws on the first failure, so later checks run only once every earlier one has passed.
   /// </summary>
@@ -53,14 +53,14 @@ namespace ChessLens {
    // A board with no pieces at all must make Parse throw.
    try{Position.Parse("8/8/8/8/8/8/8/8 w - - 0 1");}catch{rejected=true;}
    Check(rejected,"invalid FEN rejection");
-   RegressionTests.Run(new Action<bool,string>(Check));
-   MidgameTests.Run(new Action<bool,string>(Check));
-   ArrowTests.Run(new Action<bool,string>(Check));
-   MemoryTests.Run(new Action<bool,string>(Check));
-   GameDetectionTests.Run(new Action<bool,string>(Check));
-   SearchModeTests.Run(new Action<bool,string>(Check));
-   MoveGeneratorTests.Run(new Action<bool,string>(Check));
-   EngineTests.Run(new Action<bool,string>(Check));
+   RegressionTests.Run(Check);
+   MidgameTests.Run(Check);
+   ArrowTests.Run(Check);
+   MemoryTests.Run(Check);
+   GameDetectionTests.Run(Check);
+   SearchModeTests.Run(Check);
+   MoveGeneratorTests.Run(Check);
+   EngineTests.Run(Check);
    Console.WriteLine("All core tests passed.");
   }
   static Bitmap Render(Position p){
