@@ -18,8 +18,8 @@ static class MidgameTests {
         try{CurrentBoard.Build(position.Squares,false,"K","-",0,1);}catch{invalid=true;}check(invalid,"castling rights require original king and rook squares");
         var enPassant=Position.Parse("4k3/8/8/3pP3/8/8/8/4K3 w - d6 0 1");
         check(CurrentBoard.Build(enPassant.Squares,true,"-","d6",0,1).EP=="d6","mid-game en passant metadata preserved");
-        check(MaterialReport.Missing(Position.Parse("rnbqkbnr/pppppppp/8/8/8/8/PPPPPPPP/RNBQKBNR w KQkq - 0 1").Squares,true)=="none","starting board has no missing material");
-        var missingQueen=Position.Parse("rnbqkbnr/pppppppp/8/8/8/8/PPPPPPPP/RNBQKBNR w KQkq - 0 1");
+        check(MaterialReport.Missing(Position.Parse(Tracker.StartFen).Squares,true)=="none","starting board has no missing material");
+        var missingQueen=Position.Parse(Tracker.StartFen);
         // Squares is changed in place; the queen is put back before the next check.
         missingQueen.Squares[Position.Index("d1")]='.';
         check(MaterialReport.Missing(missingQueen.Squares,true).Contains("queen"),"missing queen is detected from board contents");
@@ -33,10 +33,10 @@ static class MidgameTests {
         // A straight push onto an empty back-rank square captures nothing.
         ledger=new CaptureLedger();ledger.Record(Position.Parse("4k3/P7/8/8/8/8/8/4K3 w - - 0 1"),"a7a8q");
         check(ledger.Count('P')==0,"promotion is not counted as a captured pawn");
-        using(var start=RegressionTests.Render(Position.Parse("rnbqkbnr/pppppppp/8/8/8/8/PPPPPPPP/RNBQKBNR w KQkq - 0 1"),false,false))
+        using(var start=RegressionTests.Render(Position.Parse(Tracker.StartFen),false,false))
         using(var current=RegressionTests.Render(position,false,false))
         using(var captured=RegressionTests.Render(position.Move("f6e4"),false,false)){
-            var vision=new Vision();vision.Calibrate(start,Position.Parse("rnbqkbnr/pppppppp/8/8/8/8/PPPPPPPP/RNBQKBNR w KQkq - 0 1"),false,false);
+            var vision=new Vision();vision.Calibrate(start,Position.Parse(Tracker.StartFen),false,false);
             check(CurrentBoard.Detect(vision,current,false).SequenceEqual(position.Squares),"saved calibration detects a complete mid-game board");
             check(CurrentBoard.SnapshotMatches(current,current,false)&&!CurrentBoard.SnapshotMatches(current,captured,false),"setup refuses a board that changed while the dialog was open");
             // A unique folder per run. The file is deleted first because Directory.Delete without

@@ -9,7 +9,7 @@ namespace ChessLens {
 static class RegressionTests{
     static readonly string[] Line={"e2e4","e7e5","g1f3","b8c6","f1b5","a7a6","b5a4","g8f6","e1g1","f8e7"};
     public static void Run(Action<bool,string>check){
-        var start=Position.Parse("rnbqkbnr/pppppppp/8/8/8/8/PPPPPPPP/RNBQKBNR w KQkq - 0 1");
+        var start=Position.Parse(Tracker.StartFen);
         var gate=new MoveConfirmation();
         var after=Position.Parse("rnbqkb1r/ppp1pppp/3p4/3nP3/3P4/8/PPP2PPP/RNBQKBNR w KQkq - 0 4");
         // quietKnight is the c3 frame on the way to c4; aborted adds Black's reply, so White is to

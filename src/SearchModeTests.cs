@@ -15,7 +15,7 @@ namespace ChessLens
 
 		public static void Run(Action<bool, string> check)
 		{
-			Position opening = Position.Parse("rnbqkbnr/pppppppp/8/8/8/8/PPPPPPPP/RNBQKBNR w KQkq - 0 1").Move("e2e4");
+			Position opening = Position.Parse(Tracker.StartFen).Move("e2e4");
 			// This stands in for the move generator: it gives White's or Black's candidate moves
 			// by side to move. After e2e4 Black has two replies, so Total must be 2.
 			Func<Position, List<string>> black = p => p.White
@@ -37,7 +37,7 @@ namespace ChessLens
 				p => Answer(p, "g1f3", 19), CancellationToken.None);
 			check(!shallow.Allowed, "premove refuses a response below target depth");
 			var wrongBase = PremoveChecker.Check(opening, true, 20, black,
-				p => Answer(Position.Parse("rnbqkbnr/pppppppp/8/8/8/8/PPPPPPPP/RNBQKBNR w KQkq - 0 1"),
+				p => Answer(Position.Parse(Tracker.StartFen),
 					"g1f3", 20), CancellationToken.None);
 			check(!wrongBase.Allowed, "premove refuses stale response FEN");
 			var illegalReply = PremoveChecker.Check(opening, true, 20,
@@ -50,7 +50,7 @@ namespace ChessLens
 			check(!unverifiedPV.Allowed, "unverified PV cannot authorize a premove");
 			int called = 0;
 			var offTurn = PremoveChecker.Check(
-				Position.Parse("rnbqkbnr/pppppppp/8/8/8/8/PPPPPPPP/RNBQKBNR w KQkq - 0 1"),
+				Position.Parse(Tracker.StartFen),
 				true, 20, black, p => { called++; return Answer(p, "g1f3", 20); },
 				CancellationToken.None);
 			check(!offTurn.Allowed && called == 0, "premove helper only runs during opponent turn");
@@ -100,7 +100,7 @@ namespace ChessLens
 					"premove retains promotion choice " + piece);
 			}
 			var black_premove = PremoveChecker.Check(
-				Position.Parse("rnbqkbnr/pppppppp/8/8/8/8/PPPPPPPP/RNBQKBNR w KQkq - 0 1"), false, 20,
+				Position.Parse(Tracker.StartFen), false, 20,
 				p => p.White ? new List<string> { "e2e4", "d2d4" } : new List<string> { "g8f6" },
 				p => AnalysisResult.Parse(p, false,
 					new[] { "info depth 20 score cp 30 pv g8f6", "bestmove g8f6" },
