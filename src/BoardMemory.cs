@@ -26,7 +26,7 @@ public sealed class BoardMemory {
         // A feature close to its anchor caps that piece's cost at .00008 and pushes every other
         // identity at least .0012 above it.
         if(anchors[square]==null||Vision.Distance(anchors[square],feature)>.00008)return;
-        int type=".PNBRQKpnbrqk".IndexOf(pieces[square]);costs[square,type]=System.Math.Min(costs[square,type],.00008);
+        int type=Vision.Labels.IndexOf(pieces[square]);costs[square,type]=System.Math.Min(costs[square,type],.00008);
         for(int c=0;c<13;c++)if(c!=type)costs[square,c]=System.Math.Max(costs[square,c],costs[square,type]+.0012);
     }
 }

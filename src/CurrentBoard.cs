@@ -11,7 +11,7 @@ namespace ChessLens
     /// </summary>
     public static class CurrentBoard
     {
-        const string types=".PNBRQKpnbrqk";
+        const string types=Vision.Labels;
 
         /// <summary>
         /// Returns 64 labels, with '?' wherever recognition is unsure. With no calibration, every
@@ -42,7 +42,7 @@ namespace ChessLens
         public static Position Build(char[] pieces,bool white,string rights,string ep,
             int half,int full)
         {
-            if(pieces==null || pieces.Length!=64 || pieces.Any(c=>!".PNBRQKpnbrqk".Contains(c)))
+            if(pieces==null || pieces.Length!=64 || pieces.Any(c=>!types.Contains(c)))
                 throw new Exception("Label every square, or mark the remaining squares empty.");
             // The squares are cloned so that later edits in the editor cannot change the returned
             // Position. Empty castling rights become "-", and the en passant square is trimmed and
@@ -158,7 +158,7 @@ namespace ChessLens
                 if(types<1||types>13)throw new Exception("Invalid saved calibration.");
                 for(int i=0;i<types;i++){
                     char piece=reader.ReadChar();int count=reader.ReadInt32();
-                    if(!".PNBRQKpnbrqk".Contains(piece)||vision.Templates.ContainsKey(piece)||
+                    if(!Vision.Labels.Contains(piece)||vision.Templates.ContainsKey(piece)||
                         count<1||count>32)throw new Exception("Invalid saved piece templates.");
                     var copies=new System.Collections.Generic.List<float[]>();
                     for(int j=0;j<count;j++){
@@ -274,13 +274,12 @@ namespace ChessLens
             left.Controls.Add(editor);
             left.Controls.Add(new System.Windows.Forms.Label{Text="Choose a piece, then click its square",AutoSize=true});
             var palette=new System.Windows.Forms.ComboBox{DropDownStyle=System.Windows.Forms.ComboBoxStyle.DropDownList,Width=395};
-            // This follows the order of the palette items, so index 0 ("Empty square") maps to
+            // The items follow the order of Vision.Labels, so index 0 ("Empty square") maps to
             // '.'.
-            string chars=".PNBRQKpnbrqk";
             palette.Items.AddRange(new object[]{"Empty square","White pawn","White knight","White bishop",
                 "White rook","White queen","White king","Black pawn","Black knight","Black bishop","Black rook","Black queen","Black king"});
             palette.SelectedIndex=1;
-            palette.SelectedIndexChanged+=(s,e)=>editor.Selected=chars[palette.SelectedIndex];
+            palette.SelectedIndexChanged+=(s,e)=>editor.Selected=Vision.Labels[palette.SelectedIndex];
             left.Controls.Add(palette);
             Button(left,"Mark unlabelled squares empty",()=>{
                 for(int i=0;i<64;i++)if(editor.Pieces[i]=='?')editor.Pieces[i]='.';

@@ -39,13 +39,13 @@ static class RegressionTests{
         var ambiguous=new double[64,13];
         // Cost table of 64 squares by 13 identities in ".PNBRQKpnbrqk" order. The true piece costs
         // 0 and every other identity costs .1.
-        for(int s=0;s<64;s++)for(int type=0;type<13;type++)ambiguous[s,type]=".PNBRQKpnbrqk"[type]!=start.Squares[s]?.1:0;
+        for(int s=0;s<64;s++)for(int type=0;type<13;type++)ambiguous[s,type]=Vision.Labels[type]!=start.Squares[s]?.1:0;
         // Square 0 holds a rook at the start. Making the queen cheaper than the rook models one
         // misread piece.
-        ambiguous[0,".PNBRQKpnbrqk".IndexOf('r')]=.01;ambiguous[0,".PNBRQKpnbrqk".IndexOf('q')]=0;
+        ambiguous[0,Vision.Labels.IndexOf('r')]=.01;ambiguous[0,Vision.Labels.IndexOf('q')]=0;
         check(!Tracking.Fits(start,ambiguous),"a single misrecognized piece blocks the recommendation");
         // Rook and queen now tie at 0, so the identity is ambiguous.
-        ambiguous[0,".PNBRQKpnbrqk".IndexOf('r')]=0;
+        ambiguous[0,Vision.Labels.IndexOf('r')]=0;
         check(!Tracking.Fits(start,ambiguous),"an ambiguous piece identity blocks the recommendation");
         var verified=new[]{"info depth 18 multipv 1 score cp 125 pv e2e4 e7e5","bestmove e2e4"};
         // The bestmove must be in the legal move list; the one-move list below makes it fail.
