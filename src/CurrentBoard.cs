@@ -137,7 +137,7 @@ namespace ChessLens
                     var copies=pair.Value.Take(32).ToArray();
                     writer.Write(copies.Length);
                     foreach(float[] values in copies){writer.Write(values.Length);
-                        foreach(double value in values)writer.Write((float)value);}
+                        foreach(float value in values)writer.Write(value);}
                 }
             }
             File.Copy(temp,file,true);File.Delete(temp);
