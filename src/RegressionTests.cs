@@ -12,19 +12,19 @@ static class RegressionTests{
         var start=Position.Parse(Tracker.StartFen);
         var gate=new MoveConfirmation();
         var after=Position.Parse("rnbqkb1r/ppp1pppp/3p4/3nP3/3P4/8/PPP2PPP/RNBQKBNR w KQkq - 0 4");
-        // quietKnight is the c3 frame on the way to c4; aborted adds Black's reply, so White is to
+        // pawnOnC3 is the c3 frame on the way to c4; aborted adds Black's reply, so White is to
         // move again.
-        var quietKnight=after.Move("c2c3");var aborted=after.Move("c2c4").Move("d5b6");
+        var pawnOnC3=after.Move("c2c3");var aborted=after.Move("c2c4").Move("d5b6");
         // As these checks expect, a board is committed only when the same FEN is seen again with
         // the second flag set and the third clear.
-        check(!gate.Observe(quietKnight.Fen(),false,false,0),"intermediate c3 animation is not committed");
+        check(!gate.Observe(pawnOnC3.Fen(),false,false,0),"intermediate c3 animation is not committed");
         check(!gate.Observe(aborted.Fen(),false,false,180),"new final board needs its own confirmation");
         check(gate.Observe(aborted.Fen(),true,false,360)&&aborted.White,"c2-c4 plus opponent reply preserves White turn");
         // Clears earlier sightings so they cannot confirm the next scenario.
         gate.Reset();
-        check(!gate.Observe(quietKnight.Fen(),true,true,1000)&&!gate.Observe(quietKnight.Fen(),true,true,1300),"held mouse prevents committing a dragged piece");
+        check(!gate.Observe(pawnOnC3.Fen(),true,true,1000)&&!gate.Observe(pawnOnC3.Fen(),true,true,1300),"held mouse prevents committing a dragged piece");
         gate.Reset();
-        check(!gate.Observe(quietKnight.Fen(),false,false,2000)&&!gate.Observe(quietKnight.Fen(),false,false,2300),"moving pixels prevent a turn change");
+        check(!gate.Observe(pawnOnC3.Fen(),false,false,2000)&&!gate.Observe(pawnOnC3.Fen(),false,false,2300),"moving pixels prevent a turn change");
         // The flag says whether the player is White; analysis runs only when that side is to move.
         check(Tracking.YourTurn(start,true)&&!Tracking.YourTurn(start,false),"White-only analysis gate");
         check(Tracking.YourTurn(start.Move("e2e4"),false)&&!Tracking.YourTurn(start.Move("e2e4"),true),"Black-only analysis gate");
@@ -32,9 +32,9 @@ static class RegressionTests{
         check(Tracking.Evaluation(125,false,false,false)=="+1.25","Black evaluation uses player's perspective");
         check(Tracking.Evaluation(125,false,true,false)=="-1.25","opponent evaluation reverses perspective");
         // After White's move the halfmove clock goes from 2 to 3, and the move number stays 19.
-        var queenDeveloped=Position.Parse("1r1qr1k1/2p2ppp/p4n2/8/3p1P2/1PNR1Q2/P1P3PP/R5K1 w - - 2 19").Move("c3e4");
-        check(queenDeveloped.Fen()=="1r1qr1k1/2p2ppp/p4n2/8/3pNP2/1P1R1Q2/P1P3PP/R5K1 b - - 3 19","reported Nc3-e4 reproduces supplied FEN exactly");
-        var captured=queenDeveloped.Move("f6e4");var exchanged=captured.Move("f3e4").Move("e8e4");
+        var knightOnE4=Position.Parse("1r1qr1k1/2p2ppp/p4n2/8/3p1P2/1PNR1Q2/P1P3PP/R5K1 w - - 2 19").Move("c3e4");
+        check(knightOnE4.Fen()=="1r1qr1k1/2p2ppp/p4n2/8/3pNP2/1P1R1Q2/P1P3PP/R5K1 b - - 3 19","reported Nc3-e4 reproduces supplied FEN exactly");
+        var captured=knightOnE4.Move("f6e4");var exchanged=captured.Move("f3e4").Move("e8e4");
         check(captured.Squares[Position.Index("e4")]=='n'&&exchanged.Squares[Position.Index("e4")]=='r'&&!exchanged.Squares.Contains('Q'),"reported blunder permits Nxe4 Qxe4 Rxe4");
         var ambiguous=new double[64,13];
         // Cost table of 64 squares by 13 identities in ".PNBRQKpnbrqk" order. The true piece costs
