@@ -18,7 +18,7 @@ static class ArrowTests {
             using(var g=Graphics.FromImage(bitmap)){g.Clear(Color.White);ArrowGeometry.Draw(g,new Rectangle(0,0,400,400),"e2e4",false);}
             // 50-pixel squares: (225,300) lies on the shaft between e2 and e4, and (225,225) is
             // the centre of e4.
-            check(bitmap.GetPixel(225,300).ToArgb()!=Color.White.ToArgb()&&!(bitmap.GetPixel(225,225).ToArgb()==Color.White.ToArgb()),"arrow draws a visible shaft and destination head");
+            check(bitmap.GetPixel(225,300).ToArgb()!=Color.White.ToArgb()&&bitmap.GetPixel(225,225).ToArgb()!=Color.White.ToArgb(),"arrow draws a visible shaft and destination head");
             check(bitmap.GetPixel(5,5).ToArgb()==Color.White.ToArgb(),"arrow leaves unrelated board squares clear");
         }
     }
