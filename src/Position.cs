@@ -92,7 +92,7 @@ public sealed class Position {
         return moves.Where(m=>{var p=Move(m);return !p.Attacked(Array.IndexOf(p.Squares,White?'K':'k'),p.White);}).ToList();
     }
 
-    bool Own(int f,int r)=>f>=0&&f<8&&r>=0&&r<8&&Squares[r*8+f]!='.'&&char.IsUpper(Squares[r*8+f])==White;
+    bool Own(int f,int r)=>Inside(f,r)&&Squares[r*8+f]!='.'&&char.IsUpper(Squares[r*8+f])==White;
     bool Inside(int f,int r)=>f>=0&&f<8&&r>=0&&r<8;
 
     IEnumerable<int> Targets(int s){
